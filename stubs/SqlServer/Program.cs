@@ -93,7 +93,7 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException) { }
+            catch (Exception) { }
             finally
             {
                 if (db != null)
