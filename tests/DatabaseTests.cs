@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -80,10 +81,21 @@ namespace ElreRia.UpgradePackage.Tests
             Runner.RegistAPI("account1", sqlServer.Name, "admin", "second");
             row = api.ExcuteDSSql("select * from ServerConfig").Tables[0].Rows.Cast<DataRow>().Single();
             Assert.Equal("admin", row["Account"]);
-            Assert.Equal("second", StringSecurity.DecryptDES((string)row["PassWord"], "KEY_PLAC"));
+            Assert.Equal("second", StringSecurity.DecryptDES((string)row["PassWord"], "KEY_PLACEHOLDER"));
 
             Runner.RegistAPI("account1", "127.0.0.1,1", "sa", "pw");
             Assert.Contains("Runner.RegistAPI", Log());
+        }
+
+        [Fact]
+        public void SQLHelperClosesItsConnectionWhenAStatementFails()
+        {
+            var db = Db(NewName("db"));
+            Assert.Throws<SqlException>(() => db.ExcuteNonSql("select * from Missing"));
+            Assert.Throws<SqlException>(() => db.ExcuteNonSql("select * from Missing where Id = @Id", new SqlParameter("@Id", 1)));
+            Assert.Throws<SqlException>(() => db.ExcuteDSSql("select * from Missing"));
+            db.ExcuteNonSql("create table Present (Id int)");
+            Assert.Empty(db.ExcuteDSSql("select * from Present").Tables[0].Rows);
         }
 
         [Fact]

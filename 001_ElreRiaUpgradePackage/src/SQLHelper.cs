@@ -21,26 +21,44 @@ namespace ElreRia.UpgradePackage
         public void ExcuteNonSql(string sql)
         {
             conn.Open();
+            try
+            {
             cmd=new SqlCommand(sql,conn);
             cmd.ExecuteNonQuery();
+            }
+            finally
+            {
             conn.Close();
+            }
         }
         public void ExcuteNonSql(string sql, params SqlParameter[] parameters)
         {
             conn.Open();
+            try
+            {
             cmd=new SqlCommand(sql,conn);
             if (parameters != null)
                 cmd.Parameters.AddRange(parameters);
             cmd.ExecuteNonQuery();
+            }
+            finally
+            {
             conn.Close();
+            }
         }
         public DataSet ExcuteDSSql(string sql)
         {
             conn.Open();
+            try
+            {
             adp=new SqlDataAdapter(sql,conn);
             ds=new DataSet();
             adp.Fill(ds);
+            }
+            finally
+            {
             conn.Close();
+            }
             return ds;
         }
        
