@@ -73,7 +73,7 @@ namespace SqlcmdStandIn
 
         static string LocalPath(string path)
         {
-            return Path.DirectorySeparatorChar == '\\' ? path : path.Replace('\\', Path.DirectorySeparatorChar);
+            return path.Replace('\\', Path.DirectorySeparatorChar);
         }
     }
 }
