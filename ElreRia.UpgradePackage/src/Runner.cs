@@ -4,8 +4,6 @@ using System.Text;
 using System.Diagnostics;
 using System.Data.SqlClient;
 using ElreRia.UpgradePackage.Helpers;
-using System.ServiceProcess;
-using ElreRia.UpgradePackage;
 
 namespace ElreRia.UpgradePackage
 {
@@ -14,7 +12,7 @@ namespace ElreRia.UpgradePackage
         public static string UpgradeDatabase(string userID, string paw,
             string serverName, IList<string> databases, string inputSqlPath, string logPath,string exePath)
         {
-            StringBuilder unDataBases = new StringBuilder(500);
+            StringBuilder failedDatabases = new StringBuilder(500);
            
            
             Process p = new Process();
@@ -43,20 +41,15 @@ namespace ElreRia.UpgradePackage
                    
                     if (code != 0)
                     {
-                        unDataBases.AppendFormat("{0}, ",dbItem);
+                        failedDatabases.AppendFormat("{0}, ",dbItem);
                      
                         
                     }
-                    else
-                    {
-                       
-                       
-                    }
                 }
 
-                if(unDataBases.Length>0)
-                unDataBases.Remove(unDataBases.Length - 2, 2);
-                return unDataBases.ToString();
+                if(failedDatabases.Length>0)
+                failedDatabases.Remove(failedDatabases.Length - 2, 2);
+                return failedDatabases.ToString();
             }
             catch (Exception ex)
             {
@@ -77,7 +70,7 @@ namespace ElreRia.UpgradePackage
         {
             try
             {
-                SQLHelper sQLHelper = new SQLHelper(txtServerName, txtUserID, txtPaw, "D9MasterApi");
+                SQLHelper sqlHelper = new SQLHelper(txtServerName, txtUserID, txtPaw, "D9MasterApi");
             string sql = @"
             merge dbo.ServerConfig as target 
             using(select @ServerName as servername,@DatabaseName as DatabaseName,@AccountSetName as AccountSetName) as source
@@ -86,7 +79,7 @@ namespace ElreRia.UpgradePackage
             when not matched by target then  INSERT (ServerName ,DatabaseName , Account ,PassWord ,AccountSetName)
 	         VALUES(@ServerName,@DatabaseName,@Account,@PassWord,@AccountSetName)  ;";
 
-            sQLHelper.ExcuteNonSql(sql,
+            sqlHelper.ExcuteNonSql(sql,
                 new SqlParameter("@ServerName", txtServerName.Trim()),
                 new SqlParameter("@DatabaseName", (object)dbname ?? DBNull.Value),
                 new SqlParameter("@Account", txtUserID.Trim()),
