@@ -15,7 +15,7 @@ namespace ElreRia.UpgradePackage
         /// <summary>
         /// 取存储在customFieldData的原描述
         /// </summary>
-        readonly string constsql = @"
+        readonly string customFieldSql = @"
 if not exists(select * from tempdb..sysobjects where id=object_id('tempdb..#temp'))
 begin
 
@@ -124,7 +124,7 @@ on SUBSTRING(a.elementid,0,CHARINDEX('_',a.elementid)) =SUBSTRING(b.elementid,0,
 ) cc
 
 ";
-        Dictionary<string, string[]> ht = new Dictionary<string, string[]>();
+        Dictionary<string, string[]> fieldsByBillType = new Dictionary<string, string[]>();
 
         public RepairData(string sqlconnstr)
         {
@@ -141,7 +141,7 @@ on SUBSTRING(a.elementid,0,CHARINDEX('_',a.elementid)) =SUBSTRING(b.elementid,0,
                 using (SqlConnection con = new SqlConnection(sqlconnstr))
                 {
                     DataTable dt = new DataTable();
-                    SqlDataAdapter sda = new SqlDataAdapter(constsql, con);
+                    SqlDataAdapter sda = new SqlDataAdapter(customFieldSql, con);
                     sda.Fill(dt);
                     foreach (DataRow dr in dt.Rows)
                     {
@@ -172,7 +172,7 @@ on SUBSTRING(a.elementid,0,CHARINDEX('_',a.elementid)) =SUBSTRING(b.elementid,0,
                             }
                         }
                         #endregion
-                        ht[dr[1].ToString().Trim()] = arr;
+                        fieldsByBillType[dr[1].ToString().Trim()] = arr;
                     }
                 }
                 using (SqlConnection con = new SqlConnection(sqlconnstr))
@@ -196,15 +196,14 @@ on SUBSTRING(a.elementid,0,CHARINDEX('_',a.elementid)) =SUBSTRING(b.elementid,0,
                         }
                         type += "_grid";
                         int key = (int)dr["CustomerOrder"]-1;
-                        string json=string.Empty;
-                         if (ht.ContainsKey(type)&&ht[type][key]!=null&&ht[type][key].ToString().IndexOf("Caption") >=0)
+                         if (fieldsByBillType.ContainsKey(type)&&fieldsByBillType[type][key]!=null&&fieldsByBillType[type][key].IndexOf("Caption") >=0)
                          {
-                             json=ht[type][key].ToString().Substring(ht[type][key].ToString().IndexOf("Caption") + 10);
-                             json=json.Substring(0,json.IndexOf("\""));
+                             caption=fieldsByBillType[type][key].Substring(fieldsByBillType[type][key].IndexOf("Caption") + 10);
+                             caption=caption.Substring(0,caption.IndexOf("\""));
                          }
                         
                         if (dr["CustomerCaption"] == null || dr["CustomerCaption"] != null && string.IsNullOrEmpty(dr["CustomerCaption"].ToString()))
-                            dr["CustomerCaption"] = json;
+                            dr["CustomerCaption"] = caption;
                     }
                     sda.Update(ds);
                 }
@@ -225,14 +224,13 @@ on SUBSTRING(a.elementid,0,CHARINDEX('_',a.elementid)) =SUBSTRING(b.elementid,0,
                         string type = dr["BillType"].ToString();
                         type += "_form";
                         int key = (int)dr["CustomerOrder"]-1;
-                        string json = string.Empty;
-                        if (ht.ContainsKey(type) && ht[type][key] != null && ht[type][key].ToString().IndexOf("Label") >= 0)
+                        if (fieldsByBillType.ContainsKey(type) && fieldsByBillType[type][key] != null && fieldsByBillType[type][key].IndexOf("Label") >= 0)
                         {
-                            json = ht[type][key].ToString().Substring(ht[type][key].ToString().IndexOf("Label") + 8);
-                            json = json.Substring(0, json.IndexOf("\""));
+                            caption = fieldsByBillType[type][key].Substring(fieldsByBillType[type][key].IndexOf("Label") + 8);
+                            caption = caption.Substring(0, caption.IndexOf("\""));
                         }
                         if (dr["CustomerCaption"] == null || dr["CustomerCaption"] != null && string.IsNullOrEmpty(dr["CustomerCaption"].ToString()))
-                            dr["CustomerCaption"] = json;
+                            dr["CustomerCaption"] = caption;
                     }
                     sda.Update(ds);
                 }
