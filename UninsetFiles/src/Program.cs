@@ -48,18 +48,18 @@ namespace UninsetFiles
         /// 删除所有文件和目录
         /// </summary>
         /// <param name="dir">文件夹全路径</param>
-        private static void DeleteFolder(string dir, string excludename, string fatherFolder)
+        private static void DeleteFolder(string dir, string excludename, string rootFolder)
         {
             if (!Directory.Exists(dir)) return;
 
-            var arrFile = Directory.GetFileSystemEntries(dir);
+            var entries = Directory.GetFileSystemEntries(dir);
             string file;
-            for (int i = 0; i < arrFile.Length; i++)
+            for (int i = 0; i < entries.Length; i++)
             {
-                file = arrFile[i];
+                file = entries[i];
                 if (Directory.Exists(file)) //如果是目录，则递归删除
                 {
-                    DeleteFolder(file, excludename, fatherFolder);
+                    DeleteFolder(file, excludename, rootFolder);
                 }
                 else //否则为文件， 则删除
                 {
@@ -85,7 +85,7 @@ namespace UninsetFiles
             {
                 // The top folder holds the running executable, so only subfolders are removed; the
                 // top folder itself is kept.
-                if (dir != fatherFolder)
+                if (dir != rootFolder)
                 {
                     Print("delete dir " + dir);
                     Directory.Delete(dir, true);
